@@ -1,0 +1,3 @@
+namespace ElviVio.Launcher.Updater;
+
+public sealed record UpdateApplyResult(bool Success, string Message);
