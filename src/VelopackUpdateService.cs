@@ -78,9 +78,9 @@ public sealed class VelopackUpdateService : IUpdateService
 				using var timeoutCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
 				timeoutCts.CancelAfter(VelopackCheckTimeout);
 
-				// The check is not passed the token, so the timeout cannot interrupt it; the throw
-				// afterwards only discards a result that arrived too late.
-				update = await _updateManager.CheckForUpdatesAsync().ConfigureAwait(false);
+				// The wait ends when the timeout or the caller's token cancels; the throw afterwards
+				// discards a result that arrived just as the timeout fired.
+				update = await _updateManager.CheckForUpdatesAsync().WaitAsync(timeoutCts.Token).ConfigureAwait(false);
 				timeoutCts.Token.ThrowIfCancellationRequested();
 			}
 			catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
