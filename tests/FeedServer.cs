@@ -45,7 +45,6 @@ public sealed class FeedServer : IDisposable
 		{
 			var context = await _listener.GetContextAsync();
 			Requests++;
-			var fileName = $"App-{Version}-full.nupkg";
 			byte[] body;
 			if (context.Request.Url!.AbsolutePath.EndsWith(".nupkg"))
 			{
@@ -63,7 +62,7 @@ public sealed class FeedServer : IDisposable
 							PackageId = "App",
 							Version,
 							Type = "Full",
-							FileName = fileName,
+							FileName = $"App-{Version}-full.nupkg",
 							SHA1 = Convert.ToHexString(SHA1.HashData(Package)),
 							SHA256 = Convert.ToHexString(SHA256.HashData(Package)),
 							Size = Package.Length,
