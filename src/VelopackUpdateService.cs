@@ -78,10 +78,10 @@ public sealed class VelopackUpdateService : IUpdateService
 				using var timeoutCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
 				timeoutCts.CancelAfter(VelopackCheckTimeout);
 
-				// The wait ends when the timeout or the caller's token cancels; the throw afterwards
-				// discards a result that arrived just as the timeout fired.
+				// The wait ends when the timeout or the caller's token cancels; a result that has
+				// arrived is kept even if the timeout fires just after it, unless the caller cancelled.
 				update = await _updateManager.CheckForUpdatesAsync().WaitAsync(timeoutCts.Token).ConfigureAwait(false);
-				timeoutCts.Token.ThrowIfCancellationRequested();
+				cancellationToken.ThrowIfCancellationRequested();
 			}
 			catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
 			{
