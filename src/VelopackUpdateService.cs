@@ -91,7 +91,7 @@ public sealed class VelopackUpdateService : IUpdateService
 					CurrentVersion: _currentVersion,
 					AvailableVersion: null,
 					Mandatory: false,
-					Message: $"Сервер обновлений не ответил вовремя.");
+					Message: "Сервер обновлений не ответил вовремя.");
 			}
 			catch (OperationCanceledException)
 			{
@@ -105,7 +105,7 @@ public sealed class VelopackUpdateService : IUpdateService
 					CurrentVersion: _currentVersion,
 					AvailableVersion: null,
 					Mandatory: false,
-					Message: $"Не удалось проверить обновления на сервере.");
+					Message: "Не удалось проверить обновления на сервере.");
 			}
 
 			// No newer release: clear the cached pending and downloaded state so a later download
